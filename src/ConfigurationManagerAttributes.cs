@@ -1,0 +1,7 @@
+namespace EpicLootCustomEffects;
+
+internal sealed class ConfigurationManagerAttributes
+{
+   public bool ReadOnly;
+   public int Order;
+}

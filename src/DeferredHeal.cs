@@ -1,0 +1,12 @@
+using BepInEx;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
+using Newtonsoft.Json;
+
+namespace EpicLootCustomEffects;
+
+/// <summary>
+/// Holds a heal amount and whether it should be shown.
+/// </summary>
+internal struct DeferredHeal { internal float Amount; internal bool Show; }
