@@ -14,7 +14,7 @@ using UnityEngine;
 namespace EpicLootCustomEffects;
 internal sealed class HitTag
 {
-    internal bool Wound, Consumed; internal float Percent, VitalityCap; internal long RequestId; internal double ActualDamage; internal ZDOID Attacker;
+    internal bool Wound, Consumed, Precision, Bonus; internal float Percent, VitalityCap; internal long RequestId; internal double ActualDamage; internal ZDOID Attacker;
 }
 
 /// <summary>
@@ -134,7 +134,7 @@ internal sealed class Tracker
         // The shown number is the health actually lost, clamped so overkill below zero is not
         // counted.
         double finalAmount = Math.Max(0f, before - Math.Max(0f, target.GetHealth()));
-        EclipseDisplay.Show(hit.m_point, finalAmount);
+        EclipseDisplay.Show(hit.m_point, finalAmount, hit.m_attacker);
     }
 }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using BepInEx.Logging;
@@ -45,6 +46,10 @@ internal static class EclipseDisplay
     private static bool received;
     private static bool rendered;
     private static float nextWarning;
+    /// <summary>
+    /// The world texts drawn for Eclipse, each with whether it is the local player's own damage.
+    /// </summary>
+    private static readonly List<KeyValuePair<object, bool>> drawn = new();
     private static readonly FieldInfo MaxDistance =
         AccessTools.Field(typeof(DamageText), "m_maxTextDistance");
 
@@ -59,7 +64,7 @@ internal static class EclipseDisplay
         sent = received = rendered = false;
     }
 
-    internal static void Show(Vector3 point, double actual)
+    internal static void Show(Vector3 point, double actual, ZDOID attacker)
     {
         var options = LiveSettings.Current.Eclipse;
         if (!options.ShowDamageText || !WoundLedger.Finite(actual) || actual <= 0d) return;
@@ -78,6 +83,7 @@ internal static class EclipseDisplay
             var package = new ZPackage();
             package.Write(point);
             package.Write((float)actual);
+            package.Write(attacker);
             // Routed to everybody, so the sender also gets the event back and draws it through
             // Receive like any other peer.
             router.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, package);
@@ -99,6 +105,7 @@ internal static class EclipseDisplay
         {
             var point = package.ReadVector3();
             float amount = package.ReadSingle();
+            ZDOID attacker = package.ReadZDOID();
             // Packets carrying non-positive, NaN or infinite values are dropped before any
             // drawing.
             if (!WoundLedger.Finite(amount) || amount <= 0f || !Finite(point)) return;
@@ -134,6 +141,9 @@ internal static class EclipseDisplay
                     NumberStyles.HexNumber, CultureInfo.InvariantCulture) / 255f;
                 property.SetValue(field, new Color(channel(0), channel(2), channel(4),
                     hex.Length == 8 ? channel(6) : 1f), null);
+                ZDOID local = Player.m_localPlayer == null ? ZDOID.None : Player.m_localPlayer.GetZDOID();
+                drawn.Add(new KeyValuePair<object, bool>(worldText,
+                    EclipseAudience.IsOwnDamage(attacker.UserID, attacker.ID, local.UserID, local.ID)));
             }
             if (!rendered)
             {
@@ -144,6 +154,35 @@ internal static class EclipseDisplay
         catch (Exception ex)
         {
             Warn("Could not render Eclipse text", ex);
+        }
+    }
+
+    /// <summary>
+    /// Runs after the game has set each text's fading alpha, and scales the alpha of Eclipse texts
+    /// still on screen by the configured alpha, lowered for other players' damage.
+    /// </summary>
+    internal static void ApplyOpacity(DamageText instance)
+    {
+        if (drawn.Count == 0 || instance == null) return;
+        try
+        {
+            var texts = (IList)AccessTools.Field(typeof(DamageText), "m_worldTexts").GetValue(instance);
+            drawn.RemoveAll(text => !texts.Contains(text.Key));
+            string color = LiveSettings.Current.Eclipse.DamageTextColor;
+            float configured = color.Length == 9 ? byte.Parse(color.Substring(7, 2), NumberStyles.HexNumber,
+                CultureInfo.InvariantCulture) / 255f : 1f;
+            foreach (var text in drawn)
+            {
+                var field = AccessTools.Field(text.Key.GetType(), "m_textField").GetValue(text.Key);
+                var property = AccessTools.Property(field.GetType(), "color");
+                var value = (Color)property.GetValue(field, null);
+                value.a *= EclipseAudience.OpacityScale(text.Value, configured);
+                property.SetValue(field, value, null);
+            }
+        }
+        catch (Exception ex)
+        {
+            Warn("Could not set Eclipse text opacity", ex);
         }
     }
 

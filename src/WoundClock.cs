@@ -19,7 +19,7 @@ public sealed class WoundClock
       {
          if(next.TryGetValue(key,out var due) && now<due) continue;
          result.AddRange(ledger.Drain(now,key));
-         var windows=ledger.Windows.Where(w=>w.Key==key).ToArray();
+         var windows=ledger.Windows.Values.Where(w=>w.Key==key).ToArray();
          if(windows.Length==0) next.Remove(key); else next[key]=System.Math.Min(now+interval,windows.Min(w=>w.End));
       }
       return result;

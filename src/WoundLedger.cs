@@ -43,13 +43,15 @@ public sealed class WoundLedger
 
     /// <summary>
     /// Advances every window to now and returns one payment for each that accrued pending damage.
-    /// Windows whose end has passed are removed after their last payment.
+    /// Windows whose end has passed are removed after their last payment. A key limits it to that
+    /// attacker's window.
     /// </summary>
-    public List<WoundPayment> Drain(double now)
+    public List<WoundPayment> Drain(double now, string attackerKey = null)
     {
         var result = new List<WoundPayment>(); var remove = new List<string>();
         foreach (KeyValuePair<string, WoundWindow> item in Windows)
         {
+            if (attackerKey != null && item.Key != attackerKey) continue;
             WoundWindow window = item.Value; window.Advance(now);
             if (window.Pending > 0d) result.Add(new WoundPayment(window));
             // Pending is cleared even when no payment is produced so the same amount is never paid

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+using Example;
+
+// Usage: example [--plugins DIR]; then commands, one a line, on standard input.
+string plugins = Path.Combine(AppContext.BaseDirectory, "plugins");
+for (int i = 0; i + 1 < args.Length; i += 2)
+    if (args[i] == "--plugins") plugins = Path.GetFullPath(args[i + 1]);
+Directory.CreateDirectory(plugins);
+
+Host host = new(plugins, realTime: true);
+BlockingCollection<string> lines = new();
+new Thread(() => { for (string line; (line = Console.ReadLine()) != null;) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+while (true)
+{
+    if (lines.TryTake(out string line))
+    {
+        if (!host.Execute(line)) break;
+    }
+    else if (lines.IsCompleted) { host.Execute("quit"); break; }
+    else host.Frame();
+}
