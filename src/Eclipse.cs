@@ -63,12 +63,13 @@ internal sealed class Tracker
         try
         {
             percent = package.ReadSingle(); cap = package.ReadSingle(); requestId = package.ReadLong(); ZPackage raw = package.ReadPackage();
+            bool precision = package.ReadBool();
             hit = new HitData(); hit.Deserialize(ref raw);
             Player p = hit.GetAttacker() as Player; ZNetView view = Plugin.View(p);
             // The attacker named in the hit must be owned by the peer that sent it.
             if (p == null || view == null || !view.IsValid() || view.GetZDO().GetOwner() != sender) return;
             if (!WoundLedger.Finite(percent) || percent < 0f || percent > 1000f || !WoundLedger.Finite(cap) || cap < 0f || cap > 100000f || !Plugin.Direct(hit)) return;
-            tag = new HitTag { Percent = percent, VitalityCap = cap, RequestId = requestId, Attacker = hit.m_attacker };
+            tag = new HitTag { Percent = percent, VitalityCap = cap, RequestId = requestId, Attacker = hit.m_attacker, Precision = precision };
             Plugin.Tags.Add(hit, tag);
         }
         catch (Exception e) { Plugin.Log.LogWarning("Rejected malformed wound hit: " + e.Message); return; }
@@ -177,7 +178,8 @@ internal static class RouteHitPatch
         if (HitSource.IsBonusHit) return true;
         if (!WoundLedger.Finite(percent)) percent = 0f;
         float cap = VitalityRuntime.WeaponCap(attacker);
-        if (percent <= 0f && cap <= 0f) return true;
+        bool precision = PrecisionStrikeRuntime.HasEffect(attacker);
+        if (percent <= 0f && cap <= 0f && !precision) return true;
 
         ZNetView view = Plugin.View(__instance);
         if (view == null || !view.IsValid()) return true;
@@ -187,7 +189,7 @@ internal static class RouteHitPatch
         hit.m_weakSpot = (short)Plugin.FindWeakSpot.Invoke(__instance, new object[] { Plugin.HitCollider.GetValue(hit) });
         ZPackage raw = new ZPackage(); hit.Serialize(ref raw); ZPackage package = new ZPackage();
         long requestId = VitalityRuntime.Begin(attacker, __instance, hit, cap);
-        package.Write(Math.Min(Math.Max(percent, 0f), 1000f)); package.Write(cap); package.Write(requestId); package.Write(raw);
+        package.Write(Math.Min(Math.Max(percent, 0f), 1000f)); package.Write(cap); package.Write(requestId); package.Write(raw); package.Write(precision);
         view.InvokeRPC("ECE_DirectHit_v2", package);
         return false;
     }

@@ -33,13 +33,14 @@ internal static class LiveSettings
     /// </summary>
     private static readonly MethodInfo? ServerPeerMethod = AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID");
     internal static RuntimeOptions Current = new();
-    private static readonly string[] EffectNames = { "Eclipse", "Awakening" };
-    private static readonly string[] EffectFiles = { "Eclipse", "Awakening" };
+    private static readonly string[] EffectNames = { "Eclipse", "Awakening", "PrecisionStrike" };
+    private static readonly string[] EffectFiles = { "Eclipse", "Awakening", "PrecisionStrike" };
     private static readonly string[] Files =
     {
         "runtime.json",
         "effects/Eclipse.json",
         "effects/Awakening.json",
+        "effects/PrecisionStrike.json",
         "Korean.json",
         "English.json"
     };
@@ -73,7 +74,8 @@ internal static class LiveSettings
     {
         directory = path;
         read = reader;
-        for (int i = 0; i < EffectNames.Length; i++)
+        // Only the first two effects had older names.
+        for (int i = 0; i < 2; i++)
         {
             // A file under the old name is copied to the new name once, and only when the new file
             // is absent, so existing user edits are kept.

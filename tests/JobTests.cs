@@ -121,6 +121,19 @@ public class JobTests
     }
 
     [Fact]
+    public void PrecisionStrikeLiftsResistancesToWeakOnTheMainHit()
+    {
+        using Session session = new();
+        Character troll = session.Host.Spawn("Troll", 600f, "slash=Resistant");
+        Character drake = session.Host.Spawn("Drake", 600f, "slash=VeryWeak");
+        session.Run("hit Troll 40");
+        Assert.Equal(580f, troll.GetHealth(), 3);
+        session.Run("effect PrecisionStrike 1", "hit Troll 40", "hit Drake 40");
+        Assert.Equal(520f, troll.GetHealth(), 3);
+        Assert.Equal(520f, drake.GetHealth(), 3);
+    }
+
+    [Fact]
     public void LegacyEffectNamesStillWork()
     {
         string legacy = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "src", "effects", "Eclipse.json"))

@@ -18,6 +18,7 @@ public class StartTests
         Assert.True(Patched());
         Assert.Contains("Eclipse", EpicLoot.MagicItemEffectDefinitions.AllDefinitions.Keys);
         Assert.Contains("Awakening", EpicLoot.MagicItemEffectDefinitions.AllDefinitions.Keys);
+        Assert.Contains("PrecisionStrike", EpicLoot.MagicItemEffectDefinitions.AllDefinitions.Keys);
     }
 
     [Fact]
