@@ -26,6 +26,7 @@ internal sealed class Tracker
     private readonly Character target;
     private readonly ZNetView view;
     private WoundLedger ledger = new WoundLedger();
+    private readonly WoundClock clock = new WoundClock();
     private bool owned;
     private double nextTick;
 
@@ -40,7 +41,7 @@ internal sealed class Tracker
         if (view == null || !view.IsValid() || !view.IsOwner()) { owned = false; return false; }
         if (!owned)
         {
-            owned = true; nextTick = Plugin.Now;
+            owned = true; nextTick = Plugin.Now; clock.Reset();
             byte[] data = view.GetZDO().GetByteArray("cw_windows_v2", null);
             // A snapshot that cannot be parsed is replaced by an empty ledger, so bad data never
             // stops the tick.
@@ -102,7 +103,7 @@ internal sealed class Tracker
         if (now < nextTick) return;
         nextTick = now + LiveSettings.Current.Eclipse.TickIntervalSeconds;
         if (ledger.Windows.Count == 0) return;
-        List<WoundPayment> due = ledger.Drain(now);
+        List<WoundPayment> due = clock.DrainDue(ledger, now, LiveSettings.Current.Eclipse.TickIntervalSeconds);
         // The next tick is pulled forward to the earliest window end so expiring windows settle on
         // time.
         if (ledger.Windows.Count > 0) nextTick = Math.Min(nextTick, ledger.Windows.Values.Min(w => w.End));

@@ -43,7 +43,9 @@ internal static class ShardLightningAttributionPatch
 
    private static void DamageWithAttacker(Player originalAttacker,Vector3 center,float radius,HitData.DamageTypes damage,Character callbackAttacker)
    {
-      // Falls back to the callback's attacker when the captured player is null.
+      // Falls back to the callback's attacker when the captured player is null. The lightning is
+      // a bonus hit, so it is not routed as the player's own weapon strike.
+      using var bonus=BonusDamageContext.Enter(true);
       DamageInRadius.DamageEnemiesInRadius(originalAttacker != null ? originalAttacker : callbackAttacker as Player,center,radius,damage);
    }
 }

@@ -134,6 +134,44 @@ public class JobTests
     }
 
     [Fact]
+    public void TwoAttackersWindowsArePaidInFullOnTheirOwnSchedules()
+    {
+        using Session session = new();
+        Character troll = session.Host.Spawn("Troll", 600f);
+        session.Run("wait 0.1");
+        Assert.True(EpicLootCustomEffects.Plugin.Trackers.TryGetValue(troll, out var tracker));
+        tracker.Record(new ZDOID(1L, 1u), 40d, 50d);
+        session.Run("wait 1");
+        tracker.Record(new ZDOID(2L, 1u), 40d, 25d);
+        session.Run("wait 2.1");
+        Assert.InRange(600f - troll.GetHealth(), 20f + 5f, 20f + 8f);
+        session.Run("wait 1");
+        Assert.Equal(570f, troll.GetHealth(), 2);
+    }
+
+    static readonly System.Collections.Generic.List<ZDOID> lightningAttackers = new();
+    static void NoteAttacker(HitData hit) { if (hit.m_damage.m_lightning > 0f) lightningAttackers.Add(hit.m_attacker); }
+
+    [Fact]
+    public void ShardLightningStrikesAsThePlayerAsABonusHitWithoutWounds()
+    {
+        using Session session = new();
+        HarmonyLib.Harmony harmony = new("tests.lightning");
+        harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Character), "RPC_Damage"), new HarmonyLib.HarmonyMethod(typeof(JobTests), nameof(NoteAttacker)));
+        try
+        {
+            lightningAttackers.Clear();
+            Character troll = session.Host.Spawn("Troll", 600f), boar = session.Host.Spawn("Boar", 600f);
+            session.Run("effect Eclipse 50", "effect StrikeCausesLightning 10", "hit Troll 40", "wait 3.5");
+            Assert.Equal(new[] { session.Host.Player.GetZDOID(), session.Host.Player.GetZDOID() }, lightningAttackers);
+            Assert.Equal(600f - 40f - 20f - 10f, troll.GetHealth(), 2);
+            Assert.Equal(590f, boar.GetHealth(), 2);
+            Assert.False(EpicLoot.src.Magic.MagicItemEffects.Helpers.HitSource.IsBonusHit);
+        }
+        finally { harmony.UnpatchAll(harmony.Id); }
+    }
+
+    [Fact]
     public void LegacyEffectNamesStillWork()
     {
         string legacy = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "src", "effects", "Eclipse.json"))
