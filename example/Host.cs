@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using BepInEx;
 using EpicLoot;
@@ -24,14 +25,19 @@ public sealed class Host
     readonly float clockStart = Time.realtimeSinceStartup;
     long frames;
 
-    /// <summary>A real-time host paces its frames by the clock; otherwise frames run back to back.</summary>
-    public Host(string pluginFolder, bool realTime = false)
+    /// <summary>
+    /// A real-time host paces its frames by the clock; otherwise frames run back to back. With an
+    /// address it hosts a game there (server) or joins the game hosted there (connect).
+    /// </summary>
+    public Host(string pluginFolder, bool realTime = false, IPEndPoint server = null, IPEndPoint connect = null)
     {
         this.realTime = realTime;
         Paths.PluginPath = pluginFolder;
-        world.AddComponent<ZNet>();
+        ZNet net = world.AddComponent<ZNet>();
         world.AddComponent<ZNetScene>();
-        new ZRoutedRpc(true);
+        if (connect != null) net.Connect(connect);
+        else new ZRoutedRpc(true);
+        if (server != null) { net.StartServer(server); Console.WriteLine($"Hosting a game on {server}."); }
         Camera.main = world.AddComponent<Camera>();
         Camera.main.transform.position = new Vector3(0f, 2f, -3f);
         world.AddComponent<DamageText>();
@@ -57,6 +63,7 @@ public sealed class Host
         Time.deltaTime = Step;
         Time.time += Step;
         Time.realtimeSinceStartup = realTime ? clockStart + (float)clock.Elapsed.TotalSeconds : Time.realtimeSinceStartup + Step;
+        world.SendMessage("Update");
         plugin.SendMessage("Update");
         foreach (Character c in Character.GetAllCharacters().ToArray()) c.CustomFixedUpdate(Step);
         world.SendMessage("LateUpdate");

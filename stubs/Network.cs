@@ -142,7 +142,7 @@ public class ZNetView : MonoBehaviour
 
     /// <summary>Calls the method on the object's owner, wherever that is.</summary>
     public void InvokeRPC(string method, params object[] parameters)
-        => ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
+        => ZRoutedRpc.instance?.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
 
     internal void HandleRoutedRPC(long sender, string method, ZPackage args)
     {
