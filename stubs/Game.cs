@@ -114,8 +114,8 @@ public class ItemDrop
 
 public class HitData
 {
-    public enum HitType { Undefined, PlayerHit, EnemyHit }
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum HitType { Undefined, PlayerHit }
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, VeryResistant, VeryWeak }
 
     public struct DamageModifiers
     {

@@ -41,7 +41,7 @@ namespace Jotunn.Entities
 {
     public class CustomLocalization
     {
-        public readonly Dictionary<string, Dictionary<string, string>> m_translations = new();
+        readonly Dictionary<string, Dictionary<string, string>> m_translations = new();
 
         public void ClearAll() => m_translations.Clear();
 

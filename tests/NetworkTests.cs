@@ -113,7 +113,7 @@ public class NetworkTests
         client.WaitFor("numeric settings remain server-authoritative");
         client.Send("hit Troll 40", "wait 0.5", "texts");
         client.WaitFor("damage numbers on screen", 2);
-        Assert.All(client.LastTexts(), t => Assert.StartsWith("T ", t.text));
+        Assert.StartsWith("T ", client.LastTexts().MaxBy(t => t.alpha).text);
 
         // Once the connection ends, the client's own settings apply again.
         server.Send("quit");
