@@ -1,9 +1,3 @@
-using BepInEx;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Newtonsoft.Json;
-
 namespace EpicLootCustomEffects;
 
 /// <summary>

@@ -1,15 +1,11 @@
 using EpicLoot;
 using EpicLoot.src.Magic.MagicItemEffects.Helpers;
 using HarmonyLib;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using UnityEngine;
 
 namespace EpicLootCustomEffects;
 internal sealed class HitTag

@@ -1,6 +1,4 @@
 using HarmonyLib;
-using TMPro;
-using UnityEngine;
 
 namespace EpicLootCustomEffects;
 

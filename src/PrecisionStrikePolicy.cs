@@ -1,5 +1,3 @@
-using HarmonyLib;
-
 namespace EpicLootCustomEffects;
 
 internal static class PrecisionStrikePolicy

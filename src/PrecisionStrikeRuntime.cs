@@ -1,8 +1,6 @@
-using System.Linq;
 using EpicLoot;
 using EpicLoot.src.Magic.MagicItemEffects.Helpers;
 using HarmonyLib;
-using UnityEngine;
 
 namespace EpicLootCustomEffects;
 

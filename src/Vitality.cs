@@ -3,7 +3,6 @@ using EpicLoot.src.Magic.MagicItemEffects.Helpers;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;

@@ -1,16 +1,4 @@
-using BepInEx;
-using BepInEx.Configuration;
-using EpicLoot;
-using EpicLoot.src.Magic.MagicItemEffects.Helpers;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using System.Collections.Generic;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using UnityEngine;
 
 namespace EpicLootCustomEffects;
 

@@ -66,12 +66,6 @@ namespace BepInEx.Logging
     }
 }
 
-namespace BepInEx.Configuration
-{
-    /// <summary>The built files name this namespace only in a using.</summary>
-    internal static class Namespace { }
-}
-
 namespace HarmonyLib
 {
     public static class HarmonyExtensions

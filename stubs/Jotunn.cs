@@ -52,9 +52,3 @@ namespace Jotunn.Entities
         }
     }
 }
-
-namespace Jotunn.Configs
-{
-    /// <summary>The built files name this namespace only in a using.</summary>
-    internal static class Namespace { }
-}
