@@ -38,7 +38,7 @@ internal sealed class Tracker
         if (!owned)
         {
             owned = true; nextTick = Plugin.Now; clock.Reset();
-            byte[] data = view.GetZDO().GetByteArray("cw_windows_v2", null);
+            byte[] data = view.GetZDO().GetByteArray(Plugin.SnapshotKey, null);
             // A snapshot that cannot be parsed is replaced by an empty ledger, so bad data never
             // stops the tick.
             try { ledger = LedgerCodec.Read(data); }
@@ -47,7 +47,7 @@ internal sealed class Tracker
         return true;
     }
 
-    private void Save() { view.GetZDO().Set("cw_windows_v2", LedgerCodec.Write(ledger)); }
+    private void Save() { view.GetZDO().Set(Plugin.SnapshotKey, LedgerCodec.Write(ledger)); }
 
     /// <summary>
     /// Runs on the target's owner. It validates a direct hit routed from an attacker, tags it with
@@ -170,7 +170,7 @@ internal static class RouteHitPatch
 
         Player attacker = hit.GetAttacker() as Player;
         if (attacker == null || attacker != Player.m_localPlayer) return true;
-        float percent = attacker.GetTotalActiveMagicEffectValue("Eclipse");
+        float percent = attacker.GetTotalActiveMagicEffectValue(Plugin.Effect);
         // Bonus hits from other effects are left alone and carry no wound or vitality share.
         if (HitSource.IsBonusHit) return true;
         if (!WoundLedger.Finite(percent)) percent = 0f;
@@ -187,7 +187,7 @@ internal static class RouteHitPatch
         ZPackage raw = new ZPackage(); hit.Serialize(ref raw); ZPackage package = new ZPackage();
         long requestId = VitalityRuntime.Begin(attacker, __instance, hit, cap);
         package.Write(Math.Min(Math.Max(percent, 0f), 1000f)); package.Write(cap); package.Write(requestId); package.Write(raw); package.Write(precision);
-        view.InvokeRPC("ECE_DirectHit_v2", package);
+        view.InvokeRPC(Plugin.Rpc, package);
         return false;
     }
 }

@@ -146,7 +146,7 @@ internal static class EclipseDisplay
             if (!rendered)
             {
                 rendered = true;
-                Plugin.Log.LogInfo("[EclipseText] rendered first damage event (1.3.3)");
+                Plugin.Log.LogInfo($"[EclipseText] rendered first damage event ({Plugin.Version})");
             }
         }
         catch (Exception ex)

@@ -25,8 +25,8 @@ internal static class EffectIdentity
     /// </summary>
     internal static string Canonical(string type) => type switch
     {
-        "CumulativeWounds" => "Eclipse",
-        "VitalityAccumulation" => "Awakening",
+        "CumulativeWounds" => Plugin.Effect,
+        "VitalityAccumulation" => VitalityRuntime.Effect,
         _ => type
     };
 }

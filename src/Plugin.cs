@@ -50,7 +50,7 @@ public sealed class Plugin : BaseUnityPlugin
             EpicLoot.MagicItemEffectDefinitions.OnSetupMagicItemEffectDefinitions += RegisterEffect;
             RegisterEffect();
             Ready = true;
-            Logger.LogInfo("EpicLoot Custom Effects 1.3.3 ready: Eclipse exact budget + Awakening + live JSON reload.");
+            Logger.LogInfo("EpicLoot Custom Effects " + Version + " ready: Eclipse exact budget + Awakening + live JSON reload.");
         }
         catch (Exception ex)
         {

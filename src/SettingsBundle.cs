@@ -33,7 +33,7 @@ internal static class LiveSettings
     /// </summary>
     private static readonly MethodInfo? ServerPeerMethod = AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID");
     internal static RuntimeOptions Current = new();
-    private static readonly string[] EffectNames = { "Eclipse", "Awakening", "PrecisionStrike" };
+    private static readonly string[] EffectNames = { Plugin.Effect, VitalityRuntime.Effect, PrecisionStrikeRuntime.Effect };
     private static readonly string[] EffectFiles = { "Eclipse", "Awakening", "PrecisionStrike" };
     private static readonly string[] Files =
     {
@@ -198,7 +198,7 @@ internal static class LiveSettings
         // The placeholders are filled from the current options, so this must run after Current is
         // assigned in Apply.
         Func<string, string> expand = text => text.Replace("{eclipse_duration}", Current.Eclipse.DurationSeconds.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))
-            .Replace("{awakening_refresh}", "2.5")
+            .Replace("{awakening_refresh}", VitalityState.RefreshDuration.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))
             .Replace("{awakening_duration}", Current.Awakening.DurationSeconds.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))
             .Replace("{awakening_conversion}", Current.Awakening.DamageConversionPercent.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
         Dictionary<string, string> ko = korean.ToDictionary(p => p.Key, p => expand(p.Value));

@@ -53,7 +53,7 @@ internal sealed class VitalityTracker
     {
         if (!Owner || Player.IsDead() || Player.GetHealth() <= 0f) return;
         double now = Plugin.Now; Expire(now);
-        if (State.AddDamage(now, damage, cap, 0.2, 5d, double.MaxValue, 2.5)) Apply();
+        if (State.AddDamage(now, damage, cap, VitalityState.Conversion, VitalityState.Duration, double.MaxValue, VitalityState.RefreshDuration)) Apply();
     }
 
     internal void Reset() { State.Reset(); Apply(); }

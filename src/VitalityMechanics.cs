@@ -29,7 +29,7 @@ public sealed class VitalityState
 
     /// <summary>Single source for converted damage, lock, refresh and in-window increase.</summary>
     public bool AddDamage(double now, double damage, double weaponCap,
-        double conversion = 0.2, double duration = 5.0, double maxCap = double.MaxValue, double refreshDuration = 2.5)
+        double conversion = Conversion, double duration = Duration, double maxCap = double.MaxValue, double refreshDuration = RefreshDuration)
     {
         // Expiry runs first, so a hit after Expires starts a fresh buffer with a new Cap.
         Expire(now);
@@ -77,7 +77,7 @@ public sealed class ReceiptState
 
 public sealed class EclipseOptions
 {
-    [Newtonsoft.Json.JsonIgnore] public double DurationSeconds => 3.0;
+    [Newtonsoft.Json.JsonIgnore] public double DurationSeconds => WoundLedger.Duration;
     [Newtonsoft.Json.JsonIgnore] public double TickIntervalSeconds => 0.25;
     public bool ShowDamageText = true;
     public string DamageTextColor = "#C77DFF";
@@ -103,7 +103,7 @@ public sealed class EclipseOptions
 public sealed class AwakeningOptions
 {
     [Newtonsoft.Json.JsonIgnore] public double DamageConversionPercent => 20.0;
-    [Newtonsoft.Json.JsonIgnore] public double DurationSeconds => 5.0;
+    [Newtonsoft.Json.JsonIgnore] public double DurationSeconds => VitalityState.Duration;
 }
 
 public sealed class RuntimeOptions

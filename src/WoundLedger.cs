@@ -17,7 +17,7 @@ public sealed class WoundLedger
     /// is settled and returned as a payment and a fresh window starts at now. Non-finite or
     /// non-positive inputs add nothing and return null.
     /// </summary>
-    public WoundPayment? AddHit(long uid, uint id, double now, double damage, double percent, double duration = 3d)
+    public WoundPayment? AddHit(long uid, uint id, double now, double damage, double percent, double duration = Duration)
     {
         if (!Finite(now) || !Finite(damage) || !Finite(percent) || damage <= 0d || percent <= 0d || !Finite(duration) || duration <= 0d) return null;
         string key = uid.ToString() + ":" + id.ToString();
