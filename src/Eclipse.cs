@@ -62,9 +62,9 @@ internal sealed class Tracker
             percent = package.ReadSingle(); cap = package.ReadSingle(); requestId = package.ReadLong(); ZPackage raw = package.ReadPackage();
             bool precision = package.ReadBool();
             hit = new HitData(); hit.Deserialize(ref raw);
-            Player p = hit.GetAttacker() as Player; ZNetView view = Plugin.View(p);
+            Player attacker = hit.GetAttacker() as Player; ZNetView attackerView = Plugin.View(attacker);
             // The attacker named in the hit must be owned by the peer that sent it.
-            if (p == null || view == null || !view.IsValid() || view.GetZDO().GetOwner() != sender) return;
+            if (attacker == null || attackerView == null || !attackerView.IsValid() || attackerView.GetZDO().GetOwner() != sender) return;
             if (!WoundLedger.Finite(percent) || percent < 0f || percent > 1000f || !WoundLedger.Finite(cap) || cap < 0f || cap > 100000f || !Plugin.Direct(hit)) return;
             tag = new HitTag { Percent = percent, VitalityCap = cap, RequestId = requestId, Attacker = hit.m_attacker, Precision = precision };
             Plugin.Tags.Add(hit, tag);
@@ -232,13 +232,12 @@ internal static class CaptureDamagePatch
     [HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
-        List<CodeInstruction> code = instructions.ToList();
         MethodInfo apply = AccessTools.Method(typeof(HitData), "ApplyModifier", new[] { typeof(float) });
         MethodInfo replacement = AccessTools.Method(typeof(Plugin), nameof(Plugin.ApplyModifierUnlessWound));
         MethodInfo minimum = AccessTools.Method(typeof(Plugin), nameof(Plugin.MinimumDamage));
         int replaced = 0, floorReplaced = 0;
         List<CodeInstruction> result = new List<CodeInstruction>();
-        foreach (CodeInstruction instruction in code)
+        foreach (CodeInstruction instruction in instructions)
         {
             if (instruction.Calls(apply)) { instruction.opcode = OpCodes.Call; instruction.operand = replacement; replaced++; }
             if (instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is float raw && raw == 0.1f)

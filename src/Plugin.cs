@@ -137,7 +137,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (c is Player player) VitalityRuntime.Register(player, view);
         // One tracker and RPC handler per character, because registering twice would fire the
         // handler twice.
-        if (Trackers.TryGetValue(c, out Tracker? old))
+        if (Trackers.TryGetValue(c, out _))
             return;
         Tracker tracker = new(c, view);
         Trackers.Add(c, tracker);

@@ -121,11 +121,11 @@ internal static class LiveSettings
             Newtonsoft.Json.Linq.JToken? value = json["ValuesPerRarity"]?[rarity];
             if (value == null || value.Type == Newtonsoft.Json.Linq.JTokenType.Null)
                 throw new InvalidDataException(expected + ": missing rarity " + rarity);
-            double a = value["MinValue"]!.Value<double>(), b = value["MaxValue"]!.Value<double>(),
-                inc = value["Increment"]!.Value<double>();
+            double min = value["MinValue"]!.Value<double>(), max = value["MaxValue"]!.Value<double>(),
+                increment = value["Increment"]!.Value<double>();
             // Each rarity must have finite values with 0 <= Min <= Max and an Increment above
             // zero. For example Min 1, Max 3, Increment 0.5 passes, and Increment 0 throws.
-            if (!WoundLedger.Finite(a) || !WoundLedger.Finite(b) || !WoundLedger.Finite(inc) || a < 0d || b < a || inc <= 0d)
+            if (!WoundLedger.Finite(min) || !WoundLedger.Finite(max) || !WoundLedger.Finite(increment) || min < 0d || max < min || increment <= 0d)
                 throw new InvalidDataException(expected + ": invalid range for " + rarity);
         }
     }

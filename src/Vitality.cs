@@ -18,7 +18,7 @@ namespace EpicLootCustomEffects;
 internal sealed class VitalityTracker
 {
     internal const string BonusKey = "ece_vitality_applied";
-    private static readonly int MaxHealthKey = (int)AccessTools.Field(typeof(ZDOVars), nameof(ZDOVars.s_maxHealth)).GetValue(null);
+    private static readonly int MaxHealthKey = ZDOVars.s_maxHealth;
     internal readonly Player Player;
     internal readonly ZNetView View;
     internal readonly VitalityState State = new VitalityState();

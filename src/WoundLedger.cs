@@ -20,7 +20,7 @@ public sealed class WoundLedger
     public WoundPayment? AddHit(long uid, uint id, double now, double damage, double percent, double duration = Duration)
     {
         if (!Finite(now) || !Finite(damage) || !Finite(percent) || damage <= 0d || percent <= 0d || !Finite(duration) || duration <= 0d) return null;
-        string key = uid.ToString() + ":" + id.ToString();
+        string key = uid + ":" + id;
         WoundWindow window; WoundPayment? payment = null;
         if (Windows.TryGetValue(key, out window)) { window.Advance(now); if (now >= window.End) { payment = new WoundPayment(window); Windows.Remove(key); window = null; } }
         if (window == null) { window = new WoundWindow { UserId = uid, ObjectId = id, End = now + duration, IntegratedThrough = now }; Windows.Add(key, window); }
